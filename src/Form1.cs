@@ -477,8 +477,8 @@ namespace FileToHtmlDownloader
             Directory.CreateDirectory(archivePath);
 
             var localFiles = Directory.GetFiles(source, "*.*", SearchOption.AllDirectories)
-                .Where(f => !f.Contains("\\Archive\\", StringComparison.OrdinalIgnoreCase))
-                .Select(f => Path.GetRelativePath(source, f).Replace('\\', '/'))
+                .Where(f => f.IndexOf(Path.DirectorySeparatorChar + ARCHIVE_FOLDER + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) < 0)
+                .Select(f => f.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Replace('\\', '/'))
                 .ToList();
 
             Report($"Found {localFiles.Count} local file(s) (archive folders skipped)", Color.Gray);

@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace FileToHtmlDownloader
+{
+    public static class RevisionHistory
+    {
+        public static string TitleBar =>
+            "FileToHtmlDownloader " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+    }
+}
