@@ -488,7 +488,7 @@ namespace FileToHtmlDownloader
                 Report("Fetching remote directory listing...", Color.Gray);
                 try
                 {
-                    var resp = (FtpWebResponse)await CreateFtpRequest(DOWNLOAD_DIR_FTP, WebRequestMethods.Ftp.ListDirectory, 20000)
+                    var resp = (FtpWebResponse)await CreateFtpRequest(DOWNLOAD_DIR_FTP, WebRequestMethods.Ftp.ListDirectoryDetails, 20000)
                                         .GetResponseAsync().ConfigureAwait(false);
                     using (resp)
                     using (var reader = new StreamReader(resp.GetResponseStream()))

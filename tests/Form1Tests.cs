@@ -38,5 +38,43 @@ namespace FileToHtmlDownloader.Tests
             Assert.DoesNotContain("uploading /httpdocs/downloads/sub/b.txt", log);
             Assert.Contains("Operation finished.", log);
         }
+        [Fact]
+        public void ListTargetFiles_MarksFoldersWithDirAndFilesWithArrow()
+        {
+            using var ftp = new FtpServer();
+            Directory.CreateDirectory(ftp.Remote("downloads/sub"));
+            File.WriteAllText(ftp.Remote("downloads/docs.pdf"), "pdf");
+            using var form = Ui.Open(Ui.NewFolder(), ftp.Host);
+
+            string log = Ui.Click(form, "btnListTargetFiles");
+
+            Assert.Contains("→ docs.pdf", log);
+            Assert.Contains("[DIR] sub", log);
+            Assert.DoesNotContain("[DIR] docs.pdf", log);
+            Assert.Contains("Remote listing complete.", log);
+        }
+
+        [Fact]
+        public void RemoveOldFiles_ArchivesAndDeletesOrphans_KeepsLocalTwins_AndRewritesIndex()
+        {
+            using var ftp = new FtpServer();
+            Directory.CreateDirectory(ftp.Remote("downloads"));
+            File.WriteAllText(ftp.Remote("downloads/a.txt"), "a");
+            File.WriteAllText(ftp.Remote("downloads/orphan.txt"), "gone");
+            File.WriteAllText(ftp.Remote("index.html"), "orphan.txt");
+            string source = Ui.NewFolder();
+            File.WriteAllText(Path.Combine(source, "a.txt"), "a");
+            using var form = Ui.Open(source, ftp.Host);
+
+            string log = Ui.Click(form, "btnRemoveOldFiles");
+
+            Assert.Equal("gone", File.ReadAllText(Path.Combine(source, "Archive", "orphan.txt")));
+            Assert.False(File.Exists(ftp.Remote("downloads/orphan.txt")));
+            Assert.True(File.Exists(ftp.Remote("downloads/a.txt")));
+            string index = File.ReadAllText(ftp.Remote("index.html"));
+            Assert.Contains("href=\"/downloads/a.txt\"", index);
+            Assert.DoesNotContain("orphan.txt", index);
+            Assert.Contains("Moved 1 orphan file(s) to Archive and deleted from FTP.", log);
+        }
     }
 }
