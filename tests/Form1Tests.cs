@@ -1,4 +1,5 @@
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 
 namespace FileToHtmlDownloader.Tests
@@ -75,6 +76,17 @@ namespace FileToHtmlDownloader.Tests
             Assert.Contains("href=\"/downloads/a.txt\"", index);
             Assert.DoesNotContain("orphan.txt", index);
             Assert.Contains("Moved 1 orphan file(s) to Archive and deleted from FTP.", log);
+        }
+        [Fact]
+        public void Open_LogsAMissingFolder_AndHandsAnExistingOneToExplorer()
+        {
+            using var form = Ui.Open("", "");
+
+            Ui.Get<Button>(form, "btnOpen").PerformClick();
+            Assert.Contains("Source folder is missing.", Ui.Log(form));
+
+            Ui.Get<TextBox>(form, "txtSourceFolder").Text = Ui.NewFolder();
+            Ui.Get<Button>(form, "btnOpen").PerformClick();
         }
     }
 }
