@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -17,14 +18,18 @@ namespace FileToHtmlDownloader.Tests
 
         public static string Log(Form1 form) => Get<RichTextBox>(form, "richTextLog").Text;
 
-        public static Form1 Open(string source, string host, string user = "user", string password = "secret")
+        // Starts Form1 as the program does; with a source folder, types the four fields over the saved ones.
+        public static Form1 Open(string source = null, string host = "", string user = "user", string password = "secret")
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             var form = new Form1();
-            Get<TextBox>(form, "txtSourceFolder").Text = source;
-            Get<TextBox>(form, "txtHost").Text = host;
-            Get<TextBox>(form, "txtUser").Text = user;
-            Get<TextBox>(form, "txtPass").Text = password;
+            if (source != null)
+            {
+                Get<TextBox>(form, "txtSourceFolder").Text = source;
+                Get<TextBox>(form, "txtHost").Text = host;
+                Get<TextBox>(form, "txtUser").Text = user;
+                Get<TextBox>(form, "txtPass").Text = password;
+            }
             form.Show();
             return form;
         }
@@ -49,24 +54,41 @@ namespace FileToHtmlDownloader.Tests
             }
         }
 
-        // Closes each message box that opens from now on; the list gets their captions.
-        public static List<string> CloseMessageBoxes()
-        {
-            var captions = new List<string>();
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
-            {
-                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => !(f is Form1)).ToList())
-                {
-                    captions.Add(box.Text);
-                    box.Close();
-                }
-            };
-            timer.Start();
-            return captions;
-        }
+        // Settings.Default of the program, as the next start reads it.
+        public static ApplicationSettingsBase Settings =>
+            (ApplicationSettingsBase)typeof(Form1).Assembly.GetType("FileToHtmlDownloader.Properties.Settings")
+                .GetProperty("Default").GetValue(null);
 
         public static string NewFolder() =>
             Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+    }
+
+    // Answers each dialog that opens while it lives: OK where it has one, in a folder browser
+    // after choosing the user's Personal folder. Captions gets their titles.
+    sealed class Dialogs : IDisposable
+    {
+        public readonly List<string> Captions = new List<string>();
+        private readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+
+        public Dialogs()
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => !(f is Form1)).ToList())
+                {
+                    Captions.Add(dialog.Text);
+                    var folders = dialog.Controls.OfType<TreeView>().FirstOrDefault();
+                    if (folders != null)
+                        folders.SelectedNode = folders.Nodes[0].Nodes[0]; // Desktop > Personal
+                    if (dialog.AcceptButton != null)
+                        dialog.AcceptButton.PerformClick();
+                    else
+                        dialog.Close();
+                }
+            };
+            timer.Start();
+        }
+
+        public void Dispose() => timer.Dispose();
     }
 }
