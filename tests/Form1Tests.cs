@@ -42,6 +42,7 @@ namespace FileToHtmlDownloader.Tests
             Assert.DoesNotContain("uploading /httpdocs/downloads/sub/b.txt", log);
             Assert.Contains("Operation finished.", log);
         }
+
         [Fact]
         public void ListTargetFiles_MarksFoldersWithDirAndFilesWithArrow()
         {
@@ -80,6 +81,7 @@ namespace FileToHtmlDownloader.Tests
             Assert.DoesNotContain("orphan.txt", index);
             Assert.Contains("Moved 1 orphan file(s) to Archive and deleted from FTP.", log);
         }
+
         [Fact]
         public void Open_LogsAMissingFolder_AndHandsAnExistingOneToExplorer()
         {
