@@ -600,7 +600,7 @@ namespace FileToHtmlDownloader
                     {
                         string line;
                         while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
-                            if (!string.IsNullOrWhiteSpace(line) && !line.EndsWith(".md5"))
+                            if (!string.IsNullOrWhiteSpace(line) && IsIndexLink(line.Trim()))
                                 indexFiles.Add(line.Trim());
                     }
                 }
@@ -620,6 +620,13 @@ namespace FileToHtmlDownloader
                     if (!localRelLower.Contains(clearRel.ToLowerInvariant()))
                     {
                         string ftpPath = DOWNLOAD_DIR_FTP + "/" + clearRel;
+                        try
+                        {
+                            // A remote folder can be listed, a file can't: folders are no orphans.
+                            CreateFtpRequest(ftpPath + "/", WebRequestMethods.Ftp.ListDirectory, 10000).GetResponse().Close();
+                            continue;
+                        }
+                        catch (WebException) { }
                         string target = Path.Combine(archivePath, clearRel.Replace('/', '\\'));
                         if (!IsInsideFolder(archivePath, target))
                         {
@@ -649,6 +656,7 @@ namespace FileToHtmlDownloader
                         try
                         {
                             CreateFtpRequest(ftpPath, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse();
+                            try { CreateFtpRequest(ftpPath + ".md5", WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse().Close(); } catch { }
                             Report("Deleted from FTP: " + clearRel, Color.Red);
                         }
                         catch (Exception ex)

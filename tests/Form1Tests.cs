@@ -60,12 +60,14 @@ namespace FileToHtmlDownloader.Tests
         }
 
         [Fact]
-        public void RemoveOldFiles_ArchivesAndDeletesOrphans_KeepsLocalTwins_AndRewritesIndex()
+        public void RemoveOldFiles_ArchivesAndDeletesOrphansWithTheirMd5_PassesOverFoldersAndWebConfig_AndRewritesIndex()
         {
             using var ftp = new FtpServer();
-            Directory.CreateDirectory(ftp.Remote("downloads"));
+            Directory.CreateDirectory(ftp.Remote("downloads/sub"));
             File.WriteAllText(ftp.Remote("downloads/a.txt"), "a");
+            File.WriteAllText(ftp.Remote("downloads/web.config"), "<configuration />");
             File.WriteAllText(ftp.Remote("downloads/orphan.txt"), "gone");
+            File.WriteAllText(ftp.Remote("downloads/orphan.txt.md5"), "x");
             File.WriteAllText(ftp.Remote("index.html"), "orphan.txt");
             string source = Ui.NewFolder();
             File.WriteAllText(Path.Combine(source, "a.txt"), "a");
@@ -75,11 +77,14 @@ namespace FileToHtmlDownloader.Tests
 
             Assert.Equal("gone", File.ReadAllText(Path.Combine(source, "Archive", "orphan.txt")));
             Assert.False(File.Exists(ftp.Remote("downloads/orphan.txt")));
+            Assert.False(File.Exists(ftp.Remote("downloads/orphan.txt.md5")));
+            Assert.False(File.Exists(Path.Combine(source, "Archive", "web.config")));
             Assert.True(File.Exists(ftp.Remote("downloads/a.txt")));
             string index = File.ReadAllText(ftp.Remote("index.html"));
             Assert.Contains("href=\"/downloads/a.txt\"", index);
             Assert.DoesNotContain("orphan.txt", index);
             Assert.Contains("Moved 1 orphan file(s) to Archive and deleted from FTP.", log);
+            Assert.Contains("Operation finished.", log);
         }
 
         [Fact]
