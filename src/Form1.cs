@@ -301,7 +301,7 @@ namespace FileToHtmlDownloader
             try
             {
                 var req = CreateFtpRequest(path, WebRequestMethods.Ftp.GetFileSize, 10000);
-                await req.GetResponseAsync().ConfigureAwait(false);
+                (await req.GetResponseAsync().ConfigureAwait(false)).Close();
                 return true;
             }
             catch
@@ -317,7 +317,7 @@ namespace FileToHtmlDownloader
             using (var rs = await req.GetRequestStreamAsync().ConfigureAwait(false))
             {
                 await fs.CopyToAsync(rs).ConfigureAwait(false);
-                await req.GetResponseAsync().ConfigureAwait(false);
+                (await req.GetResponseAsync().ConfigureAwait(false)).Close();
             }
         }
 
@@ -328,7 +328,7 @@ namespace FileToHtmlDownloader
             using (var stream = await req.GetRequestStreamAsync().ConfigureAwait(false))
             {
                 await stream.WriteAsync(bytes, 0, bytes.Length).ConfigureAwait(false);
-                await req.GetResponseAsync().ConfigureAwait(false);
+                (await req.GetResponseAsync().ConfigureAwait(false)).Close();
             }
         }
 
@@ -346,7 +346,7 @@ namespace FileToHtmlDownloader
                 try
                 {
                     var req = CreateFtpRequest(currentPath, WebRequestMethods.Ftp.MakeDirectory, 10000);
-                    req.GetResponse();
+                    req.GetResponse().Close();
                 }
                 catch (WebException ex) when (ex.Response is FtpWebResponse r &&
                     r.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
@@ -550,8 +550,8 @@ namespace FileToHtmlDownloader
 
                     if (remoteMd5 != null || await RemoteFileExistsAsync(ftpPath).ConfigureAwait(false))
                     {
-                        try { CreateFtpRequest(ftpPath, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse(); } catch { }
-                        try { CreateFtpRequest(md5Path, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse(); } catch { }
+                        try { CreateFtpRequest(ftpPath, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse().Close(); } catch { }
+                        try { CreateFtpRequest(md5Path, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse().Close(); } catch { }
                         Report("Deleted old version: " + ftpPath, Color.Red);
                     }
 
@@ -655,7 +655,7 @@ namespace FileToHtmlDownloader
 
                         try
                         {
-                            CreateFtpRequest(ftpPath, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse();
+                            CreateFtpRequest(ftpPath, WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse().Close();
                             try { CreateFtpRequest(ftpPath + ".md5", WebRequestMethods.Ftp.DeleteFile, 30000).GetResponse().Close(); } catch { }
                             Report("Deleted from FTP: " + clearRel, Color.Red);
                         }
