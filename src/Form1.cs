@@ -499,13 +499,13 @@ namespace FileToHtmlDownloader
                             if (string.IsNullOrWhiteSpace(line)) continue;
                             if (line.StartsWith("d"))
                             {
-                                string dirName = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Last();
+                                string dirName = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries).Last();
                                 if (dirName != "." && dirName != "..")
                                     Report("[DIR] " + dirName, Color.Aqua);
                             }
                             else
                             {
-                                string fileName = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Last();
+                                string fileName = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries).Last();
                                 Report("→ " + fileName, Color.White);
                             }
                         }
