@@ -195,7 +195,7 @@ namespace FileToHtmlDownloader
             Settings.Default.LastSourceFolder = txtSourceFolder.Text.Trim();
             Settings.Default.LastFtpHost = txtHost.Text.Trim();
             Settings.Default.LastFtpUsername = txtUser.Text.Trim();
-            Settings.Default.LastFtpPasswordEnc = EncodeBase64(txtPass.Text.Trim());
+            Settings.Default.LastFtpPasswordEnc = EncodeBase64(txtPass.Text);
             Settings.Default.Save();
             Log("Settings saved.", Color.LightBlue);
         }
