@@ -10,7 +10,7 @@ namespace FileToHtmlDownloader.Tests
     // Debian's pyftpdlib on 127.0.0.1, a free port and a temporary root.
     sealed class FtpServer : IDisposable
     {
-        public readonly string Root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        public readonly string Root = Ui.NewFolder();
         public readonly string Host;
         private readonly Process process;
 
