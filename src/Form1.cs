@@ -691,7 +691,7 @@ namespace FileToHtmlDownloader
             return full.StartsWith(root, StringComparison.OrdinalIgnoreCase);
         }
 
-        // Only .md5 checksum files may be shown as HTML links; the IIS
+        // No .md5 checksum file may be shown as an HTML link; the IIS
         // web.config in the downloads folder must stay unlisted too.
         private static bool IsIndexLink(string rel)
         {
