@@ -522,12 +522,10 @@ namespace FileToHtmlDownloader
 
             if (mode == "sync")
             {
-                int count = 0;
                 List<string> indexFiles = new List<string>();
 
                 foreach (var rel in localFiles)
                 {
-                    count++;
                     string localPath = Path.Combine(source, rel);
                     string ftpPath = DOWNLOAD_DIR_FTP + "/" + rel;
                     string md5Path = ftpPath + ".md5";
