@@ -488,9 +488,8 @@ namespace FileToHtmlDownloader
                 Report("Fetching remote directory listing...", Color.Gray);
                 try
                 {
-                    var resp = (FtpWebResponse)await CreateFtpRequest(DOWNLOAD_DIR_FTP, WebRequestMethods.Ftp.ListDirectoryDetails, 20000)
-                                        .GetResponseAsync().ConfigureAwait(false);
-                    using (resp)
+                    using (var resp = (FtpWebResponse)await CreateFtpRequest(DOWNLOAD_DIR_FTP, WebRequestMethods.Ftp.ListDirectoryDetails, 20000)
+                                        .GetResponseAsync().ConfigureAwait(false))
                     using (var reader = new StreamReader(resp.GetResponseStream()))
                     {
                         string line;
@@ -591,9 +590,8 @@ namespace FileToHtmlDownloader
 
                 try
                 {
-                    var resp = (FtpWebResponse)await CreateFtpRequest(DOWNLOAD_DIR_FTP, WebRequestMethods.Ftp.ListDirectory, 20000)
-                                        .GetResponseAsync().ConfigureAwait(false);
-                    using (resp)
+                    using (var resp = (FtpWebResponse)await CreateFtpRequest(DOWNLOAD_DIR_FTP, WebRequestMethods.Ftp.ListDirectory, 20000)
+                                        .GetResponseAsync().ConfigureAwait(false))
                     using (var reader = new StreamReader(resp.GetResponseStream()))
                     {
                         string line;
